@@ -620,6 +620,8 @@ namespace EltaLia.LobbySkinPreviewFix
                 catch (Exception e) { if (Inst != null && warned.Add("fc:" + e.Message)) Inst.Logger.LogWarning("FixClones: " + e); }
                 var def = arrM.GetValue(__0);
                 if (def == null) return;
+                // FixClones may have put back an original SkinDef, which the fixes above have not seen.
+                FixRyoshu(def); FixRoot(def);
                 var root = def.GetType().GetField("rootObject").GetValue(def) as GameObject;
                 if (root == null) return;
                 var list = new List<UnityEngine.Object>();
