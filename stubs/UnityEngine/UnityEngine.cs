@@ -14,7 +14,7 @@ namespace UnityEngine
         int id = ++lastId;
         bool destroyed;
 
-        public virtual string name { get; set; }
+        public virtual string name { get; set; } = "";
 
         public int GetInstanceID() => id;
 
