@@ -205,7 +205,7 @@ namespace EltaLia.LobbySkinPreviewFix
             {
                 // State is keyed by the slot controller's instance id, so each lobby slot is
                 // tracked separately.
-                int cid = ((UnityEngine.Component)__instance).GetInstanceID();
+                int cid = ((Component)__instance).GetInstanceID();
                 int mid = MannequinId(__instance);
                 int skin = LoadoutSkin(__instance);
                 // Re-entry from the rebuild below only records the new mannequin instance and
@@ -291,7 +291,7 @@ namespace EltaLia.LobbySkinPreviewFix
             catch { return -1; }
         }
 
-        static System.Collections.IEnumerator Diag(object slot, int want)
+        static IEnumerator Diag(object slot, int want)
         {
             // The realtime wait ignores timeScale and lets the asynchronous skin application
             // finish before anything is logged.
@@ -300,7 +300,7 @@ namespace EltaLia.LobbySkinPreviewFix
             if (slot == null || (UnityEngine.Object)slot == null) yield break;
             try
             {
-                var msc = ((UnityEngine.Component)slot).GetComponentInChildren(mscType);
+                var msc = ((Component)slot).GetComponentInChildren(mscType);
                 if (msc == null) { Inst.Logger.LogInfo("[Diag] tidak ada ModelSkinController di mannequin"); yield break; }
                 var skinsArr = mscType.GetField("skins").GetValue(msc) as Array;
                 string names = "";
@@ -311,19 +311,19 @@ namespace EltaLia.LobbySkinPreviewFix
                         names += i + ":" + (s != null ? s.name : "null") + " ";
                     }
                 string comps = "";
-                foreach (var mb in ((UnityEngine.Component)msc).GetComponents<MonoBehaviour>())
+                foreach (var mb in msc.GetComponents<MonoBehaviour>())
                     if (mb != null) comps += mb.GetType().Name + " ";
                 // Unboxing throws if the property is not an int. The catch below turns that into a
                 // warning.
                 int current = curIdx != null ? (int)curIdx.GetValue(msc, null) : -1;
                 string rend = "";
-                foreach (var r in ((UnityEngine.Component)msc).GetComponentsInChildren<Renderer>(true))
+                foreach (var r in msc.GetComponentsInChildren<Renderer>(true))
                 {
                     string mesh = "-";
                     var smr = r as SkinnedMeshRenderer;
                     if (smr != null) mesh = smr.sharedMesh ? smr.sharedMesh.name : "null";
-                    else { var mf = ((UnityEngine.Component)r).GetComponent<MeshFilter>(); if (mf != null) mesh = mf.sharedMesh ? mf.sharedMesh.name : "null"; }
-                    rend += RelPath(((UnityEngine.Component)r).transform, ((UnityEngine.Component)msc).transform) + "{" + (r.enabled && ((UnityEngine.Component)r).gameObject.activeInHierarchy ? "on" : "off") + ",mesh=" + mesh + ",mat=" + (r.sharedMaterial != null ? r.sharedMaterial.name : "null") + "} ";
+                    else { var mf = r.GetComponent<MeshFilter>(); if (mf != null) mesh = mf.sharedMesh ? mf.sharedMesh.name : "null"; }
+                    rend += RelPath(r.transform, msc.transform) + "{" + (r.enabled && r.gameObject.activeInHierarchy ? "on" : "off") + ",mesh=" + mesh + ",mat=" + (r.sharedMaterial != null ? r.sharedMaterial.name : "null") + "} ";
                 }
                 string targets = "";
                 if (skinsArr != null && current >= 0 && current < skinsArr.Length)
@@ -332,14 +332,14 @@ namespace EltaLia.LobbySkinPreviewFix
                     var root = sdx.GetType().GetField("rootObject").GetValue(sdx) as GameObject;
                     foreach (var o in list)
                     {
-                        var t = o is UnityEngine.Component ? ((UnityEngine.Component)o).transform : ((UnityEngine.GameObject)o).transform;
-                        targets += (root != null ? RelPath(t, root.transform) : ((UnityEngine.Object)t).name) + " ";
+                        var t = o is Component ? ((Component)o).transform : ((GameObject)o).transform;
+                        targets += (root != null ? RelPath(t, root.transform) : t.name) + " ";
                     }
-                    targets = ((UnityEngine.Object)sdx).name + " root=" + (root != null ? ((UnityEngine.Object)root).name : "null") + " target=[" + targets + "]";
+                    targets = ((UnityEngine.Object)sdx).name + " root=" + (root != null ? root.name : "null") + " target=[" + targets + "]";
                 }
-                Inst.Logger.LogInfo("[Diag] renderer " + ((UnityEngine.Object)msc).name + ": " + rend);
+                Inst.Logger.LogInfo("[Diag] renderer " + msc.name + ": " + rend);
                 Inst.Logger.LogInfo("[Diag] skin aktif: " + targets);
-                Inst.Logger.LogInfo("[Diag] model=" + ((UnityEngine.Object)msc).name + " mau=" + want + " current=" + current + " skins(" + (skinsArr != null ? skinsArr.Length : 0) + ")=[" + names + "] komponen=[" + comps + "]");
+                Inst.Logger.LogInfo("[Diag] model=" + msc.name + " mau=" + want + " current=" + current + " skins(" + (skinsArr != null ? skinsArr.Length : 0) + ")=[" + names + "] komponen=[" + comps + "]");
             }
             catch (Exception e) { Inst.Logger.LogWarning("[Diag] " + e.Message); }
         }
@@ -404,14 +404,14 @@ namespace EltaLia.LobbySkinPreviewFix
                 if (u != null && u.name.EndsWith("(Clone)")) { hasClone = true; break; }
             }
             if (!hasClone) return skins;
-            var slotSelf = ctrl.GetComponentInParent(slotType) as UnityEngine.Object;
+            var slotSelf = ctrl.GetComponentInParent(slotType);
             if (slotSelf == null) return skins;
             var sd = Member(slotSelf, "RoR2.SurvivorDef");
             if (sd == null) return skins;
             var body = sd.GetType().GetField("bodyPrefab").GetValue(sd) as GameObject;
             if (body == null) return skins;
             if (locatorType == null) locatorType = FindType("RoR2.ModelLocator");
-            var loc = body.GetComponent(locatorType) as UnityEngine.Object;
+            var loc = body.GetComponent(locatorType);
             if (loc == null) return skins;
             Transform bodyModel = null;
             var mp = locatorType.GetProperty("modelTransform", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
@@ -419,7 +419,7 @@ namespace EltaLia.LobbySkinPreviewFix
             // Tries the property first, then a field under either name.
             if (bodyModel == null) { var mf = locatorType.GetField("modelTransform", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance) ?? locatorType.GetField("_modelTransform", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance); if (mf != null) bodyModel = mf.GetValue(loc) as Transform; }
             if (bodyModel == null) return skins;
-            var bodyCtrl = ((UnityEngine.Component)bodyModel).GetComponent(mscType) as UnityEngine.Object;
+            var bodyCtrl = bodyModel.GetComponent(mscType);
             if (bodyCtrl == null) return skins;
             var bodySkins = mscType.GetField("skins").GetValue(bodyCtrl) as Array;
             if (bodySkins == null) return skins;
@@ -450,12 +450,12 @@ namespace EltaLia.LobbySkinPreviewFix
             // input is returned unchanged.
             if (changed == 0)
             {
-                if (Inst != null && warned.Add(((UnityEngine.Object)body).name))
-                    Inst.Logger.LogWarning("Lobby: SkinDef asli untuk " + ((UnityEngine.Object)body).name + " tidak ketemu (skin tubuh: " + bodySkins.Length + ").");
+                if (Inst != null && warned.Add(body.name))
+                    Inst.Logger.LogWarning("Lobby: SkinDef asli untuk " + body.name + " tidak ketemu (skin tubuh: " + bodySkins.Length + ").");
                 return skins;
             }
-            if (Inst != null && fixedLog.Add(((UnityEngine.Object)ctrl).GetInstanceID()))
-                Inst.Logger.LogInfo("Lobby: " + changed + " skin salinan di " + ((UnityEngine.Object)ctrl).name + " diganti ke SkinDef asli.");
+            if (Inst != null && fixedLog.Add(ctrl.GetInstanceID()))
+                Inst.Logger.LogInfo("Lobby: " + changed + " skin salinan di " + ctrl.name + " diganti ke SkinDef asli.");
             // The fixed array is stored back on the controller, so later reads of skins get the
             // originals. The input array itself is not modified.
             mscType.GetField("skins").SetValue(ctrl, fixedSkins);
@@ -552,7 +552,7 @@ namespace EltaLia.LobbySkinPreviewFix
             var targets = new List<Transform>();
             foreach (var o in list)
             {
-                var t = o is UnityEngine.Component ? ((UnityEngine.Component)o).transform : o is UnityEngine.GameObject ? ((UnityEngine.GameObject)o).transform : null;
+                var t = o is Component ? ((Component)o).transform : o is GameObject ? ((GameObject)o).transform : null;
                 if (t != null && !t.IsChildOf(root.transform)) targets.Add(t);
             }
             if (targets.Count == 0) return;
@@ -630,7 +630,7 @@ namespace EltaLia.LobbySkinPreviewFix
                 int moved = 0;
                 foreach (var o in list)
                 {
-                    var t = o is UnityEngine.Component ? ((UnityEngine.Component)o).transform : ((UnityEngine.GameObject)o).transform;
+                    var t = o is Component ? ((Component)o).transform : ((GameObject)o).transform;
                     // RelPath gives null when the target is outside the skin's root or is the root
                     // itself. The bare name is then used as a one-segment path.
                     var rel = RelPath(t, root.transform) ?? t.name;
@@ -674,11 +674,11 @@ namespace EltaLia.LobbySkinPreviewFix
                     {
                         Renderer fr;
                         if (o is SkinnedMeshRenderer)
-                            fr = ((UnityEngine.Component)t2).gameObject.AddComponent<SkinnedMeshRenderer>();
+                            fr = t2.gameObject.AddComponent<SkinnedMeshRenderer>();
                         else
                         {
-                            ((UnityEngine.Component)t2).gameObject.AddComponent<MeshFilter>();
-                            fr = ((UnityEngine.Component)t2).gameObject.AddComponent<MeshRenderer>();
+                            t2.gameObject.AddComponent<MeshFilter>();
+                            fr = t2.gameObject.AddComponent<MeshRenderer>();
                         }
                         fr.enabled = false;
                     }
