@@ -118,8 +118,8 @@ namespace EltaLia.LobbySkinPreviewFix
                 // PreApply does nothing until this is set.
                 slotType = slot;
                 {
-                    var h2 = new Harmony("eltalia.lobbyskinpreviewfix.apply");
-                    h2.Patch(applyAsync, prefix: new HarmonyMethod(typeof(LobbySkinPreviewFix).GetMethod("PreApply", BindingFlags.Static | BindingFlags.NonPublic)));
+                    var applyHarmony = new Harmony("eltalia.lobbyskinpreviewfix.apply");
+                    applyHarmony.Patch(applyAsync, prefix: new HarmonyMethod(typeof(LobbySkinPreviewFix).GetMethod("PreApply", BindingFlags.Static | BindingFlags.NonPublic)));
                     try
                     {
                         Type u = FindType("RoR2.Util");
@@ -132,7 +132,7 @@ namespace EltaLia.LobbySkinPreviewFix
                                 // returning string is patched.
                                 if (m.Name == "BuildPrefabTransformPath" && ps.Length >= 2 && ps[0].ParameterType == typeof(Transform) && ps[1].ParameterType == typeof(Transform) && m.ReturnType == typeof(string)) { bp = m; break; }
                             }
-                        if (bp != null) h2.Patch(bp, prefix: new HarmonyMethod(typeof(LobbySkinPreviewFix).GetMethod("PrePath", BindingFlags.Static | BindingFlags.NonPublic)));
+                        if (bp != null) applyHarmony.Patch(bp, prefix: new HarmonyMethod(typeof(LobbySkinPreviewFix).GetMethod("PrePath", BindingFlags.Static | BindingFlags.NonPublic)));
                     }
                     catch (Exception e) { Logger.LogWarning("Patch BuildPrefabTransformPath gagal: " + e.Message); }
                     hooked = true;
@@ -153,7 +153,7 @@ namespace EltaLia.LobbySkinPreviewFix
             try
             {
                 Type dsf = FindType("DynamicSkinsFix.DynamicSkinsFix");
-                Type c = FindType("On.RoR2.SurvivorMannequins.SurvivorMannequinSlotController");
+                Type hookType = FindType("On.RoR2.SurvivorMannequins.SurvivorMannequinSlotController");
                 if (dsf == null)
                 {
                     removedDsf = true;   // DSF tidak terpasang, tidak ada yang dilepas
@@ -161,9 +161,9 @@ namespace EltaLia.LobbySkinPreviewFix
                 }
                 // The hook type may not be loaded yet. removedDsf stays false, so Update keeps
                 // retrying.
-                if (c == null) return;
+                if (hookType == null) return;
                 MethodInfo zeroFirst = dsf.GetMethod("ApplyZeroFirst", BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public);
-                EventInfo evt = c.GetEvent("ApplyLoadoutToMannequinInstance", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic);
+                EventInfo evt = hookType.GetEvent("ApplyLoadoutToMannequinInstance", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic);
                 if (zeroFirst == null || evt == null)
                 {
                     Logger.LogWarning("ApplyZeroFirst tidak ditemukan; hanya pakai pemasangan ulang.");
